@@ -136,6 +136,36 @@ sealed class LicenseClient : IDisposable
         expires = Lease.Entitlement == "trial" ? Lease.TrialEnd : Lease.SubscriptionEnd,
         hasRecovery = RecoveryCode.Length > 0
     };
+    internal LicenseClient()
+        {
+            Directory.CreateDirectory(Storage);
+            sessionFile = IO.Combine(Storage, "session.dat");
+            http = new() { Timeout = TimeSpan.FromSeconds(20) };
+            // The device key is made once and kept, guarded by Protect, so the device stays the same
+            // from start to start.
+            var keyFile = IO.Combine(Storage, "device.key");
+            device = ECDsa.Create();
+            if (File.Exists(keyFile)) device.ImportPkcs8PrivateKey(Unprotect(File.ReadAllBytes(keyFile)), out _);
+            else AtomicWrite(keyFile, Protect(device.ExportPkcs8PrivateKey()));
+            var spki = device.ExportSubjectPublicKeyInfo();
+            publicKey = LeaseVerifier.B64(spki);
+            keyHash = LeaseVerifier.Hash(spki);
+            fingerprint = LeaseVerifier.Hash(Encoding.UTF8.GetBytes(Environment.MachineName));
+            Lease = new();
+            PendingCart = "";
+            if (!File.Exists(sessionFile)) return;
+            // The mirror of SaveAccount; a session file that cannot be read is left aside and the
+            // client starts logged out.
+            try
+            {
+                using var document = JsonDocument.Parse(Unprotect(File.ReadAllBytes(sessionFile)));
+                var x = document.RootElement;
+                var saved = (token: x.GetProperty("token").GetString() ?? "", account: x.GetProperty("account").GetString() ?? "",
+                    recovery: x.GetProperty("recovery").GetString() ?? "", cart: x.GetProperty("cart").GetString() ?? "");
+                (token, account, recovery, PendingCart) = saved;
+            }
+            catch { }
+        }
     /// <summary>
     /// Protect and Unprotect must use the same entropy; changing it makes existing session files
     /// unreadable.
@@ -158,7 +188,7 @@ sealed class LicenseClient : IDisposable
             {
                 var raw = JsonSerializer.Serialize(body);
                 using var form = new HttpRequestMessage(HttpMethod.Post,
-                    new Uri(new Uri("https://license.example/"), "/v1/challenge"))
+                    new Uri(new Uri(CommercialConfig.ServiceUrl), "/v1/challenge"))
                 { Content = new StringContent(JsonSerializer.Serialize(new { publicKeyHash = keyHash, path }), Encoding.UTF8, "application/json") };
                 var challenge = await Read(await http.SendAsync(form));
                 var value = challenge.GetProperty("challenge").GetString()!;
@@ -167,7 +197,7 @@ sealed class LicenseClient : IDisposable
                 var canonical = $"{value}\nPOST\n{path}\n{LeaseVerifier.Hash(Encoding.UTF8.GetBytes(raw))}";
                 var proof = device.SignData(Encoding.UTF8.GetBytes(canonical), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
                 using var request = new HttpRequestMessage(HttpMethod.Post,
-                    new Uri(new Uri("https://license.example/"), path))
+                    new Uri(new Uri(CommercialConfig.ServiceUrl), path))
                     { Content = new StringContent(raw, Encoding.UTF8, "application/json") };
                 request.Headers.Add("x-challenge", value);
                 request.Headers.Add("x-device-public", publicKey);
@@ -233,7 +263,7 @@ sealed class LicenseClient : IDisposable
             {
                 var result = await Send("/v1/lease", new { nonce });
                 Lease.Accept(result.GetProperty("lease").GetString()!,
-                    "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEE-PvwObvjHIk-w8oEimLKQ6vR3VSi9vJOfl0uXGeKOoYWs7kGmyAh_By8_DOXxNKJgD9CEv417vHMmgV58lPhA",
+                    CommercialConfig.SigningPublicKeySpki,
                     account, keyHash, nonce, started);
                 paymentRequired = false;
             }
