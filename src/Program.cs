@@ -70,7 +70,7 @@ internal sealed class CommercialContext : ApplicationContext
         account.AccessGranted += OpenWallpaper;
         account.AccountChanged += () =>
         {
-            if (!client.Lease.Valid) LockWallpaper("请登录或完成在线核验后继续使用。");
+            if (wallpaper != null && !client.Lease.Valid) LockWallpaper("请登录或完成在线核验后继续使用。");
         };
         account.FormClosed += (_, _) => { if (!exiting) ExitThread(); };
         account.Shown += async (_, _) =>

@@ -94,16 +94,19 @@ public class LicenseTests
     }
 
     [Fact]
-    public void LoginWithAMalformedInvitationExplainsInTheStatusLine()
+    public void LoginWithAMalformedInvitationExplainsInTheStatusLineAndClosingEndsTheProgram()
     {
-        using var client = new LicenseClient();
-        using var window = new LicenseWindow(client);
-        window.Show();
+        var context = new CommercialContext();
+        var ended = false;
+        context.ThreadExit += (_, _) => ended = true;
+        var window = (LicenseWindow)typeof(CommercialContext).GetField("account", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(context)!;
         T Field<T>(string name) => (T)typeof(LicenseWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
         Field<TextBox>("invitation").Text = "CJTEST-123";
 
         Field<ClearButton>("login").PerformClick();
 
         Assert.Equal("请输入作者单独提供的完整邀请码。", Field<Label>("state").Text);
+        window.Close();
+        Assert.True(ended);
     }
 }
