@@ -45,7 +45,7 @@ internal sealed class MainForm : Form
 
         var bar = new TableLayoutPanel { Dock = DockStyle.Bottom, Height = 64, ColumnCount = 5, Padding = new Padding(16, 10, 16, 0) };
         bar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        for (var i = 0; i < 4; i++) bar.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, i == 3 ? 260 : 130));
+        for (var i = 0; i < 4; i++) bar.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, i == 3 ? 200 : 130));
         LicenseWindow.H(bar, accountLine, 40);
         foreach (var b in new[] { save, logout, settings, updateButton })
         {
@@ -63,7 +63,7 @@ internal sealed class MainForm : Form
         updateButton.Click += (_, _) => UpdateAction(updateAvailable ? "install" : "check");
         playback.Tick += (_, _) => Step();
         Activated += (_, _) => RefreshAccount();
-        Shown += (_, _) => RefreshUpdateSummary();
+        Shown += (_, _) => { RefreshAccount(); RefreshUpdateSummary(); };
 
         Directory.CreateDirectory(folder);
         // After the restart that follows an update, playback starts from the picture saved before it.
