@@ -5,8 +5,6 @@ namespace BD2ModDesktop;
 /// </summary>
 internal sealed class ClearButton : Button
 {
-    bool primary;
-
     internal ClearButton()
     {
         FlatStyle = FlatStyle.Flat;
@@ -17,10 +15,8 @@ internal sealed class ClearButton : Button
 
     internal bool Primary
     {
-        get => primary;
         set
         {
-            primary = value;
             BackColor = value ? Color.FromArgb(48, 77, 190) : Color.White;
             ForeColor = value ? Color.White : Color.FromArgb(26, 36, 53);
             FlatAppearance.BorderSize = value ? 0 : 1;

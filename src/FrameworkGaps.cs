@@ -40,7 +40,6 @@ internal static class FrameworkGaps
         /// </summary>
         internal string PlaceholderText
         {
-            get => box.Controls.OfType<Label>().FirstOrDefault()?.Text ?? "";
             set
             {
                 var hint = box.Controls.OfType<Label>().FirstOrDefault();

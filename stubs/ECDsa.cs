@@ -17,8 +17,7 @@ namespace System.Security.Cryptography;
 
 internal enum DSASignatureFormat
 {
-    IeeeP1363FixedFieldConcatenation,
-    Rfc3279DerSequence
+    IeeeP1363FixedFieldConcatenation
 }
 
 internal sealed class ECDsa : IDisposable
