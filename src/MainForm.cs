@@ -53,6 +53,7 @@ internal sealed class MainForm : Form
             b.Cursor = Cursors.Hand;
             LicenseWindow.H(bar, b, 40);
         }
+        hint.Text = $"把图片（png、jpg、gif、bmp）放入 {folder}，即可在这里轮播。";
         picture.Controls.Add(hint);
         Controls.Add(picture);
         Controls.Add(bar);
@@ -113,7 +114,6 @@ internal sealed class MainForm : Form
         catch (Exception e) when (e is IOException or ArgumentException or UnauthorizedAccessException) { picture.Image = null; }
         old?.Dispose();
         current = picture.Image == null ? "" : path;
-        hint.Text = $"把图片（png、jpg、gif、bmp）放入 {folder}，即可在这里轮播。";
         hint.Visible = picture.Image == null;
     }
 
