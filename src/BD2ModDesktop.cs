@@ -20,9 +20,6 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using IO = System.IO.Path;
-using Registry = Microsoft.Win32.Registry;
-using RegistryKey = Microsoft.Win32.RegistryKey;
 
 namespace BD2ModDesktop;
 
@@ -119,7 +116,7 @@ sealed class LicenseClient : IDisposable
     readonly string sessionFile;
     string token = "", account = "", recovery = "";
     bool paymentRequired;
-    internal static readonly string Storage = IO.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "尘境桌面-测试版");
+    internal static readonly string Storage = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "尘境桌面-测试版");
     internal string? PendingCart { get; private set; }
     internal string AccountName => account.Length >= 8 ? $"账号 {account[..8]}" : "尚未登录";
     /// <summary>
@@ -139,11 +136,11 @@ sealed class LicenseClient : IDisposable
     internal LicenseClient()
         {
             Directory.CreateDirectory(Storage);
-            sessionFile = IO.Combine(Storage, "session.dat");
+            sessionFile = Path.Combine(Storage, "session.dat");
             http = new() { Timeout = TimeSpan.FromSeconds(20) };
             // The device key is made once and kept, guarded by Protect, so the device stays the same
             // from start to start.
-            var keyFile = IO.Combine(Storage, "device.key");
+            var keyFile = Path.Combine(Storage, "device.key");
             device = ECDsa.Create();
             if (File.Exists(keyFile)) device.ImportPkcs8PrivateKey(Unprotect(File.ReadAllBytes(keyFile)), out _);
             else AtomicWrite(keyFile, Protect(device.ExportPkcs8PrivateKey()));
