@@ -156,10 +156,9 @@ sealed class LicenseClient : IDisposable
             try
             {
                 using var document = JsonDocument.Parse(Unprotect(File.ReadAllBytes(sessionFile)));
-                var x = document.RootElement;
-                var saved = (token: x.GetProperty("token").GetString() ?? "", account: x.GetProperty("account").GetString() ?? "",
-                    recovery: x.GetProperty("recovery").GetString() ?? "", cart: x.GetProperty("cart").GetString() ?? "");
-                (token, account, recovery, PendingCart) = saved;
+                var root = document.RootElement;
+                (token, account, recovery, PendingCart) = (root.GetProperty("token").GetString() ?? "", root.GetProperty("account").GetString() ?? "",
+                    root.GetProperty("recovery").GetString() ?? "", root.GetProperty("cart").GetString() ?? "");
             }
             catch { }
         }
@@ -238,8 +237,7 @@ sealed class LicenseClient : IDisposable
         }
     async Task Authenticate(string value, bool register, string invitation = "")
         {
-            var e = await Send("/v1/auth/recovery", new { recovery = value, register, deviceFingerprint = fingerprint, invitation });
-            var result = e;
+            var result = await Send("/v1/auth/recovery", new { recovery = value, register, deviceFingerprint = fingerprint, invitation });
             // A different account must not inherit the previous account's pending cart.
             if (account != result.GetProperty("account").GetString()) PendingCart = "";
             token = result.GetProperty("token").GetString()!;
