@@ -85,38 +85,38 @@ internal sealed class LicenseWindow : Form
 
         entryPanel.Dock = DockStyle.Top;
         Card(entryPanel);
-        H(entryPanel, Label("开始你的桌面陪伴", 15, true));
-        H(entryPanel, Label("首次激活免费体验 72 小时，先体验，喜欢再决定。", 9, false));
-        H(entryPanel, Label("邀请码（CJTEST- 开头）", 9, true));
-        H(entryPanel, invitation, 30);
-        H(entryPanel, login, 44);
-        H(entryPanel, Label("已有账号？用恢复码找回（CJ1- 开头）", 11, true));
-        H(entryPanel, code, 30);
-        H(entryPanel, restore, 40);
+        AddRow(entryPanel, Label("开始你的桌面陪伴", 15, true));
+        AddRow(entryPanel, Label("首次激活免费体验 72 小时，先体验，喜欢再决定。", 9, false));
+        AddRow(entryPanel, Label("邀请码（CJTEST- 开头）", 9, true));
+        AddRow(entryPanel, invitation, 30);
+        AddRow(entryPanel, login, 44);
+        AddRow(entryPanel, Label("已有账号？用恢复码找回（CJ1- 开头）", 11, true));
+        AddRow(entryPanel, code, 30);
+        AddRow(entryPanel, restore, 40);
 
         accountPanel.Dock = DockStyle.Top;
         Card(accountPanel);
-        H(accountPanel, Label("我的账号", 15, true));
+        AddRow(accountPanel, Label("我的账号", 15, true));
         accountSummary.ForeColor = Color.FromArgb(70, 84, 105);
-        H(accountPanel, accountSummary);
-        H(accountPanel, start, 44);
+        AddRow(accountPanel, accountSummary);
+        AddRow(accountPanel, start, 44);
         var manage = new LinkLabel { Text = "管理账号：保存恢复码、换绑与退出", AutoSize = true, LinkColor = Color.FromArgb(48, 77, 190) };
-        H(accountPanel, manage);
+        AddRow(accountPanel, manage);
         var accountTools = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Visible = false };
         accountTools.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        H(accountTools, save, 40);
-        H(accountTools, transfer, 40);
-        H(accountTools, logout, 36);
-        H(accountPanel, accountTools);
+        AddRow(accountTools, save, 40);
+        AddRow(accountTools, transfer, 40);
+        AddRow(accountTools, logout, 36);
+        AddRow(accountPanel, accountTools);
         manage.LinkClicked += (_, _) => { accountTools.Visible = !accountTools.Visible; manage.Text = accountTools.Visible ? "收起账号管理" : "管理账号：保存恢复码、换绑与退出"; };
 
         paymentPanel.Dock = DockStyle.Top;
         Card(paymentPanel);
-        H(paymentPanel, Label("继续你的桌面陪伴", 15, true));
-        H(paymentPanel, Label("12 元 / 月 · 手动续费，无自动扣款", 10, false));
-        H(paymentPanel, buy, 44);
-        H(paymentPanel, orderNumber, 30);
-        H(paymentPanel, checkPayment, 40);
+        AddRow(paymentPanel, Label("继续你的桌面陪伴", 15, true));
+        AddRow(paymentPanel, Label("12 元 / 月 · 手动续费，无自动扣款", 10, false));
+        AddRow(paymentPanel, buy, 44);
+        AddRow(paymentPanel, orderNumber, 30);
+        AddRow(paymentPanel, checkPayment, 40);
 
         state.Height = 48;
         state.Margin = new Padding(0, 0, 0, 12);
@@ -387,7 +387,7 @@ internal sealed class LicenseWindow : Form
     /// A positive height fixes the control's height and turns off AutoSize. A height of 0 keeps the
     /// control's own sizing.
     /// </summary>
-    internal static void H(TableLayoutPanel panel, Control c, int height = 0)
+    internal static void AddRow(TableLayoutPanel panel, Control c, int height = 0)
     {
         c.Dock = DockStyle.Top;
         c.Margin = new Padding(0, 0, 0, 10);

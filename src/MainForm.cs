@@ -46,12 +46,12 @@ internal sealed class MainForm : Form
         var bar = new TableLayoutPanel { Dock = DockStyle.Bottom, Height = 64, ColumnCount = 5, Padding = new Padding(16, 10, 16, 0) };
         bar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         for (var i = 0; i < 4; i++) bar.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, i == 3 ? 200 : 130));
-        LicenseWindow.H(bar, accountLine, 40);
+        LicenseWindow.AddRow(bar, accountLine, 40);
         foreach (var b in new[] { save, logout, settings, updateButton })
         {
             b.Font = new Font(Font.FontFamily, 10, FontStyle.Bold);
             b.Cursor = Cursors.Hand;
-            LicenseWindow.H(bar, b, 40);
+            LicenseWindow.AddRow(bar, b, 40);
         }
         hint.Text = $"把图片（png、jpg、gif、bmp）放入 {folder}，即可在这里轮播。";
         picture.Controls.Add(hint);
