@@ -17,7 +17,7 @@ namespace BD2ModDesktop
 /// <summary>
 /// Members that the program's files use and that neither net48, Mono nor Polyfill supply.
 /// </summary>
-internal static class FrameworkGaps
+internal static class FrameworkExtensions
 {
     extension(Environment)
     {
