@@ -22,7 +22,6 @@ internal sealed class MainForm : Form
     readonly ClearButton updateButton = new() { Text = "检查更新", Primary = true };
     readonly System.Windows.Forms.Timer playback = new() { Interval = 8000 };
     string current = "";
-    bool playing;
     bool updateAvailable;
 
     internal Func<object> AccountSummary { get; set; } = () => new { name = "", status = "" };
@@ -79,7 +78,6 @@ internal sealed class MainForm : Form
         }
         var list = Pictures();
         ShowPicture(list.Contains(current) ? current : list.FirstOrDefault() ?? "");
-        playing = true;
         playback.Start();
         ResumeLayout(true);
     }
@@ -94,7 +92,7 @@ internal sealed class MainForm : Form
     /// </summary>
     void Step()
     {
-        if (!playing) return;
+        if (!playback.Enabled) return;
         if (!canPlay())
         {
             SuspendPlayback();
@@ -136,7 +134,6 @@ internal sealed class MainForm : Form
 
     internal void SuspendPlayback()
     {
-        playing = false;
         playback.Stop();
     }
 
@@ -156,7 +153,6 @@ internal sealed class MainForm : Form
     /// </summary>
     internal void CancelPreparedUpdate()
     {
-        playing = true;
         playback.Start();
     }
 
